@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace BrinoRex.WelroTor.Engine.ArtifactStorage;
+
+/// <summary>
+/// Minimal key/value object store abstraction backing artifact storage.
+/// <para>
+/// Implementations are deliberately dumb — no WelroTor concepts, no
+/// JSON, just bytes under string keys — so backends can be swapped without
+/// touching the artifact logic.
+/// All keys use forward slashes (<c>"artifacts/abc/run.log"</c> shape).
+/// </para>
+/// </summary>
+public interface IObjectStore
+{
+    /// <summary>True when <see cref="PresignGet"/> works (signing configured).</summary>
+    bool SupportsPresign { get; }
+
+    /// <summary>Uploads <paramref name="content"/> to <paramref name="key"/>, replacing any existing object.</summary>
+    Task PutAsync(string key, Stream content, CancellationToken ct);
+
+    /// <summary>Lists objects whose key starts with <paramref name="keyPrefix"/> (keys relative to bucket root).</summary>
+    Task<IReadOnlyList<ObjectEntry>> ListAsync(string keyPrefix, CancellationToken ct);
+
+    /// <summary>True when an object exists at <paramref name="key"/>.</summary>
+    Task<bool> ExistsAsync(string key, CancellationToken ct);
+
+    /// <summary>Opens a stream over an object's content; null if it doesn't exist.</summary>
+    Task<Stream?> OpenReadAsync(string key, CancellationToken ct);
+
+    /// <summary>Presigned GET URL for an object.</summary>
+    /// <exception cref="InvalidOperationException">Presign isn't configured (<see cref="SupportsPresign"/> is false).</exception>
+    string PresignGet(string key, TimeSpan ttl);
+
+    /// <summary>
+    /// Presigned PUT URL for an object. Backends without presigning leave the
+    /// default throwing implementation.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">Presign isn't configured (<see cref="SupportsPresign"/> is false).</exception>
+    string PresignPut(string key, TimeSpan ttl) => throw new InvalidOperationException(
+        "Presigned uploads are not supported by this object store.");
+
+    /// <summary>Deletes an object; idempotent (no-op when missing).</summary>
+    Task DeleteAsync(string key, CancellationToken ct);
+
+    /// <summary>Deletes every object whose key starts with <paramref name="keyPrefix"/>.</summary>
+    Task DeleteByPrefixAsync(string keyPrefix, CancellationToken ct);
+}
+
+/// <summary>An object in a store — key plus metadata, no content.</summary>
+/// <remarks>
+/// <paramref name="Key"/> is relative to the bucket root (e.g.
+/// <c>"artifacts/abc/build.pkg.zip"</c>); <paramref name="Size"/> is the content
+/// length in bytes; <paramref name="LastModified"/> is the object's last-modified
+/// timestamp.
+/// </remarks>
+public sealed record ObjectEntry(
+    string Key,
+    long Size,
+    DateTimeOffset LastModified);
