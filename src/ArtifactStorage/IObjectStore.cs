@@ -14,31 +14,54 @@ namespace BrinoRex.WelroTor.Engine.ArtifactStorage;
 /// touching the artifact logic.
 /// All keys use forward slashes (<c>"artifacts/abc/run.log"</c> shape).
 /// </para>
+/// Storage backend for engine-run artifacts (<see cref="IArtifactStore"/>).
+/// Artefakte werden ausschließlich über Backend-Schlüssel adressiert — kein absoluter Pfad.
 /// </summary>
 public interface IObjectStore
 {
-    /// <summary>True when <see cref="PresignGet"/> works (signing configured).</summary>
+    // Signing
+
+    /// <summary>
+    /// True when <see cref="PresignGet"/> works (signing configured).
+    /// Backend kann presigned URLs ausstellen.
+    /// </summary>
     bool SupportsPresign { get; }
+
+    // Daten
 
     /// <summary>Uploads <paramref name="content"/> to <paramref name="key"/>, replacing any existing object.</summary>
     Task PutAsync(string key, Stream content, CancellationToken ct);
 
-    /// <summary>Lists objects whose key starts with <paramref name="keyPrefix"/> (keys relative to bucket root).</summary>
+    /// <summary>
+    /// Lists objects whose key starts with <paramref name="keyPrefix"/> (keys relative to bucket root).
+    /// The result is every entry under the given prefix. An empty prefix therefore selects the
+    /// whole store.
+    /// </summary>
     Task<IReadOnlyList<ObjectEntry>> ListAsync(string keyPrefix, CancellationToken ct);
 
     /// <summary>True when an object exists at <paramref name="key"/>.</summary>
     Task<bool> ExistsAsync(string key, CancellationToken ct);
 
-    /// <summary>Opens a stream over an object's content; null if it doesn't exist.</summary>
+    /// <summary>
+    /// Opens a stream over an object's content; null if it doesn't exist.
+    /// Keys are backend keys as written by PutAsync, never absolute file paths. A local path passed
+    /// here does not address a local file.
+    /// </summary>
     Task<Stream?> OpenReadAsync(string key, CancellationToken ct);
 
-    /// <summary>Presigned GET URL for an object.</summary>
+    /// <summary>
+    /// Presigned GET URL for an object.
+    /// This is the read counterpart to PresignPut. The same SupportsPresign condition applies
+    /// before calling it.
+    /// </summary>
     /// <exception cref="InvalidOperationException">Presign isn't configured (<see cref="SupportsPresign"/> is false).</exception>
     string PresignGet(string key, TimeSpan ttl);
 
     /// <summary>
     /// Presigned PUT URL for an object. Backends without presigning leave the
     /// default throwing implementation.
+    /// Erzeugt eine presigned PUT-URL für den gegebenen Backend-Schlüssel.
+    /// Ist <see cref="SupportsPresign"/> <c>false</c>, wirft <see cref="PresignPut"/> eine <see cref="NotSupportedException"/>.
     /// </summary>
     /// <exception cref="InvalidOperationException">Presign isn't configured (<see cref="SupportsPresign"/> is false).</exception>
     string PresignPut(string key, TimeSpan ttl) => throw new InvalidOperationException(
@@ -47,7 +70,11 @@ public interface IObjectStore
     /// <summary>Deletes an object; idempotent (no-op when missing).</summary>
     Task DeleteAsync(string key, CancellationToken ct);
 
-    /// <summary>Deletes every object whose key starts with <paramref name="keyPrefix"/>.</summary>
+    /// <summary>
+    /// Deletes every object whose key starts with <paramref name="keyPrefix"/>.
+    /// Removes every object whose key starts with the prefix. A prefix that is too short deletes
+    /// other executions' artifacts as well.
+    /// </summary>
     Task DeleteByPrefixAsync(string keyPrefix, CancellationToken ct);
 }
 

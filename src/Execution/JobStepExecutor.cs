@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BrinoRex.WelroTor.Application;
 using BrinoRex.WelroTor.Domain;
+using BrinoRex.WelroTor.Engine.Assertions;
 using BrinoRex.WelroTor.Engine.Scheduling;
 using BrinoRex.WelroTor.Engine.Secrets;
 using BrinoRex.WelroTor.Engine.Workers;
@@ -14,6 +15,7 @@ public sealed class JobStepExecutor
     /// Shared across all instances so artifact downloads reuse connections.
     /// </summary>
     private static readonly HttpClient ArtifactHttpClient = new();
+    private static readonly StepAssertionEvaluator AssertionEvaluator = new();
 
     private readonly IDeploymentExecutionRepository _executions;
     private readonly IDeploymentStepExecutionRepository _stepExecutions;
@@ -61,8 +63,8 @@ public sealed class JobStepExecutor
             ?? throw new InvalidOperationException(
                 $"Execution {job.DeploymentExecutionId} was not found for job '{job.JobKey}'.");
 
-        ExecutionEnvironmentContext context = await _contextLoader.LoadByIdAsync(
-            execution.ApplicationId, execution.EnvironmentId, execution.ApplicationVersionId, ct);
+        ExecutionEnvironmentContext context = await _contextLoader.LoadAsync(
+            execution.PipelineId, execution, claim.Steps, ct);
 
         SecretLogMasker masker = new(context.SecretValues);
 
@@ -80,7 +82,7 @@ public sealed class JobStepExecutor
         {
             await MaterializeInputsAsync(job, workspace, ct);
 
-            foreach (PipelineStep step in context.Pipeline.Steps.OrderBy(s => s.Order))
+            foreach (PipelineStep step in claim.Steps.OrderBy(s => s.Order))
             {
                 // Each step gets its own copy with {{Workspace}} replaced, so handler config and
                 // assertions can refer to downloaded inputs.
@@ -145,11 +147,11 @@ public sealed class JobStepExecutor
                     }
                 }, ct);
 
-                DateTimeOffset leaseExpiresAt = claim.LeaseExpiresAt;
+                DateTimeOffset leaseExpiresAt = claim.Job.LeaseUntil!.Value;
                 // The lease length is what remains of the claim when the step starts. For example,
                 // a claim expiring at 12:10:00 with a step starting at 12:08:00 gives a 2 minute
                 // TTL, so a heartbeat at 12:08:30 moves expiry to 12:10:30.
-                TimeSpan leaseTtl = claim.LeaseExpiresAt - DateTimeOffset.UtcNow;
+                TimeSpan leaseTtl = leaseExpiresAt - DateTimeOffset.UtcNow;
                 DateTimeOffset lastHeartbeat = DateTimeOffset.UtcNow;
                 JobStepContext jobStepContext = new(
                     JobId: job.Id,
@@ -167,11 +169,11 @@ public sealed class JobStepExecutor
                         // The extend call is given the expiry this code last wrote. If it fails,
                         // another party holds or has requeued the job, so the step is cancelled
                         // and the job abandoned.
-                        if (!await _jobExecutions.ExtendLeaseAsync(job.Id, claim.RunnerId, leaseExpiresAt, now + leaseTtl, now, ct))
+                        if (!await _jobExecutions.ExtendLeaseAsync(job.Id, claim.Job.RunnerId!.Value, leaseExpiresAt, now + leaseTtl, now, ct))
                         {
                             _logger.LogWarning(
                                 "Job '{JobKey}' of execution {ExecutionId} could not extend its lease (runner {RunnerId}); abandoning the job — lease monitor will requeue it",
-                                job.JobKey, job.DeploymentExecutionId, claim.RunnerId);
+                                job.JobKey, job.DeploymentExecutionId, claim.Job.RunnerId!.Value);
                             await stepCts.CancelAsync();
                             throw new OperationCanceledException("Job lease no longer held; abandoning job.", ct);
                         }
@@ -202,24 +204,16 @@ public sealed class JobStepExecutor
                 stepExec.Output = result.Output;
 
                 bool success = result.Success;
-                // Assertions run only on a handler success. If the JSON parses to nothing, the
-                // step's result stands.
+                // Assertions run only on a handler success, with the run's placeholders resolved.
                 if (success && !string.IsNullOrWhiteSpace(resolvedStep.AssertionsJson))
                 {
-                    StepAssertionParser.StepAssertionDefinition? def = StepAssertionParser.Parse(resolvedStep.AssertionsJson);
-                    if (def is not null)
+                    (bool passed, string message) = await AssertionEvaluator.EvaluateAsync(context.Resolve(resolvedStep.AssertionsJson), ct);
+                    // The outcome is recorded in the step log whether or not the assertions passed.
+                    stepExec.Log = masker.Mask(stepExec.Log + $"[assertions] {message}\n");
+                    if (!passed)
                     {
-                        StepAssertionRunner.StepAssertionResult assertResult = StepAssertionRunner.Evaluate(
-                            def, new StepAssertionRunner.StepAssertionContext(result.Output, step.Id, step.Name, resolvedStep.Order));
-                        // Assertion records are saved whether or not they all passed.
-                        await _stepExecutions.AddAssertionResultsAsync(assertResult.Records, ct);
-                        if (!assertResult.AllPassed)
-                        {
-                            success = false;
-                            result = new StepExecutionResult(false,
-                                $"Step assertions failed: {assertResult.FailedCount}/{assertResult.Records.Count} assertions failed. " +
-                                $"{assertResult.FailedMessage}", result.Output);
-                        }
+                        success = false;
+                        result = new StepExecutionResult(false, $"Step assertions failed: {masker.Mask(message)}", result.Output);
                     }
                 }
 

@@ -81,7 +81,7 @@ public class DeploymentService : IDeploymentService
             CreatedAt = DateTimeOffset.UtcNow,
             Status = DeploymentStatus.Pending,
             TriggeredBy = request.TriggeredBy,
-            Note = request.Note,
+            Note = request.Notes,
             TriggerKind = request.TriggerKind,
             TriggerRef = request.TriggerRef,
             TriggerCommitSha = request.TriggerCommitSha,

@@ -223,10 +223,10 @@ public class ExportService : IExportService
             HandlerConfigJson = JsonSerializer.Serialize(new
             {
                 host = publisher.MiFtpHost,
-                username = publisher.MiFtpUser,
+                user = publisher.MiFtpUser,
                 password = publisher.MiFtpPass,
-                sourcePath,
-                targetPath = $"/webapp_data/{publisher.ShortName}/"
+                source = sourcePath,
+                destination = $"/webapp_data/{publisher.ShortName}/"
             })
         };
         await _pipelineStepRepository.AddAsync(step, ct);
@@ -284,10 +284,10 @@ public class ExportService : IExportService
             HandlerConfigJson = JsonSerializer.Serialize(new
             {
                 host = publisher.MiFtpHost,
-                username = publisher.MiFtpUser,
+                user = publisher.MiFtpUser,
                 password = publisher.MiFtpPass,
-                sourcePath,
-                targetPath = $"/www/{publisher.ShortName}/"
+                source = sourcePath,
+                destination = $"/www/{publisher.ShortName}/"
             })
         };
         await _pipelineStepRepository.AddAsync(step, ct);
@@ -347,7 +347,7 @@ public class ExportService : IExportService
             HandlerConfigJson = JsonSerializer.Serialize(new
             {
                 host = publisher.MiFtpHost,
-                username = publisher.MiFtpUser,
+                user = publisher.MiFtpUser,
                 password = publisher.MiFtpPass,
                 command = QuoteShellArgument($"/home/vhosts/bin/{syncType}/sync_up_now_{publisher.FullName}")
             })
