@@ -1,0 +1,33 @@
+# The SMTP server of the tests, on 127.0.0.1: every message it accepts is written to <mail dir> as
+# one .eml file, headed by the user name the client authenticated as (X-Authenticated-User).
+# AUTH (PLAIN or LOGIN, without TLS) is optional and accepts one user and password.
+# usage: python3 smtp_server.py <mail dir> <port> <user> <password>
+import os
+import sys
+import threading
+import time
+
+from aiosmtpd.controller import Controller
+from aiosmtpd.smtp import AuthResult, LoginPassword
+
+mail_dir, port, user, password = sys.argv[1:5]
+
+
+class Mailbox:
+    async def handle_DATA(self, server, session, envelope):
+        login = session.auth_data.login.decode() if isinstance(session.auth_data, LoginPassword) else ""
+        path = os.path.join(mail_dir, f"{time.time_ns()}.eml")
+        with open(path + ".tmp", "wb") as mail:
+            mail.write(f"X-Authenticated-User: {login}\r\n".encode() + envelope.original_content)
+        os.replace(path + ".tmp", path)
+        return "250 Message accepted"
+
+
+def authenticate(server, session, envelope, mechanism, auth_data):
+    ok = isinstance(auth_data, LoginPassword) and auth_data.login.decode() == user and auth_data.password.decode() == password
+    return AuthResult(success=ok)
+
+
+Controller(Mailbox(), hostname="127.0.0.1", port=int(port), authenticator=authenticate,
+           auth_require_tls=False, auth_required=False).start()
+threading.Event().wait()
