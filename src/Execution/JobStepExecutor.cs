@@ -229,6 +229,7 @@ public sealed class JobStepExecutor
                 }
             }
 
+            await SaveArtifactsAsync(execution, job, workspace, ct);
             await FinishJobAsync(job, JobExecutionStatus.Succeeded, execution.Id, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -277,6 +278,22 @@ public sealed class JobStepExecutor
 
         await _stepExecutions.AddAsync(stepExec, ct);
         return stepExec;
+    }
+
+    /// <summary>
+    /// What the job's steps left in {{Workspace}}/artifacts becomes the job's artifacts, a folder
+    /// zipped, which later jobs receive under {{Workspace}}/inputs/&lt;jobKey&gt;.
+    /// </summary>
+    private async Task SaveArtifactsAsync(DeploymentExecution execution, DeploymentJobExecution job, string workspace, CancellationToken ct)
+    {
+        string artifacts = Path.Combine(workspace, "artifacts");
+        if (_artifactStore is null || !Directory.Exists(artifacts))
+            return;
+
+        foreach (string file in Directory.EnumerateFiles(artifacts))
+            await _artifactStore.SaveFileAsync(execution.Id, job.JobKey, file, Path.GetFileName(file), ct);
+        foreach (string directory in Directory.EnumerateDirectories(artifacts))
+            await _artifactStore.SaveDirectoryAsync(execution.Id, job.JobKey, directory, Path.GetFileName(directory), ct);
     }
 
     private async Task MaterializeInputsAsync(DeploymentJobExecution job, string workspace, CancellationToken ct)
