@@ -102,9 +102,10 @@ public sealed class JobStepExecutor
                 if (existing is not null)
                 {
                     stepExec = existing;
-                    // Failed or cancelled rows are reset and reused rather than duplicated. A row
-                    // still InProgress is reused without any reset.
-                    if (stepExec.Status == DeploymentStatus.Failed ||
+                    // Pending (a requested retry), failed or cancelled rows are reset and reused
+                    // rather than duplicated. A row still InProgress is reused without any reset.
+                    if (stepExec.Status == DeploymentStatus.Pending ||
+                        stepExec.Status == DeploymentStatus.Failed ||
                         stepExec.Status == DeploymentStatus.Cancelled)
                     {
                         stepExec.Status = DeploymentStatus.InProgress;
@@ -179,8 +180,9 @@ public sealed class JobStepExecutor
                         }
 
                         // Keeps the expected expiry in step with the row, so the next extend call
-                        // matches.
+                        // matches, in this step and in the steps after it.
                         leaseExpiresAt = now + leaseTtl;
+                        job.LeaseUntil = leaseExpiresAt;
                         await _jobExecutions.UpdateProgressAsync(job.Id, text, now, ct);
                     });
 

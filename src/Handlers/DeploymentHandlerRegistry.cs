@@ -9,6 +9,8 @@ namespace BrinoRex.WelroTor.Engine.Handlers;
 /// <summary>Finds the handler of a step by its HandlerType and runs it.</summary>
 public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
 {
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(5);
+
     private readonly Dictionary<string, IDeploymentHandler> _handlers;
     private readonly IDeploymentExecutionRepository _executions;
 
@@ -19,8 +21,9 @@ public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
     }
 
     /// <summary>
-    /// Resolves the step's placeholders through <paramref name="context"/> and runs its handler. A
-    /// thrown failure, an unknown handler type included, becomes a failed result; cancellation of
+    /// Resolves the step's placeholders through <paramref name="context"/> and runs its handler,
+    /// publishing progress for the job every few seconds while it runs, which keeps the job's lease.
+    /// A thrown failure, an unknown handler type included, becomes a failed result; cancellation of
     /// <paramref name="ct"/> is passed on. Secrets are masked in the step log and the error.
     /// </summary>
     public async Task<StepExecutionResult> ExecuteAsync(PipelineStep step, ExecutionEnvironmentContext context,
@@ -37,7 +40,19 @@ public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
                 HandlerConfigJson = context.Resolve(step.HandlerConfigJson),
                 AssertionsJson = context.Resolve(step.AssertionsJson),
             };
-            await handler.ExecuteAsync(new HandlerExecutionContext(resolved, stepExecution, execution), ct);
+            using (var running = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                var heartbeat = HeartbeatAsync(jobStepContext, step.Name, running.Token);
+                try
+                {
+                    await handler.ExecuteAsync(new HandlerExecutionContext(resolved, stepExecution, execution), ct);
+                }
+                finally
+                {
+                    await running.CancelAsync();
+                    await heartbeat;
+                }
+            }
             return new StepExecutionResult(true, null, JsonSerializer.Serialize(new { handler = handler.Type, completedAt = DateTimeOffset.UtcNow }));
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -48,6 +63,25 @@ public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
         finally
         {
             stepExecution.Log = masker.Mask(stepExecution.Log);
+        }
+    }
+
+    /// <summary>
+    /// A progress call that finds the job's lease lost cancels the step itself, through the token the
+    /// handler runs with, so its failure needs no handling here.
+    /// </summary>
+    private static async Task HeartbeatAsync(JobStepContext jobStepContext, string stepName, CancellationToken ct)
+    {
+        try
+        {
+            while (true)
+            {
+                await Task.Delay(HeartbeatInterval, ct);
+                await jobStepContext.PublishProgressAsync($"Running step '{stepName}'.");
+            }
+        }
+        catch (Exception)
+        {
         }
     }
 }

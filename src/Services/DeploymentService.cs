@@ -281,6 +281,7 @@ public class DeploymentService : IDeploymentService
             Id = Guid.NewGuid(),
             DeploymentExecutionId = execution.Id,
             PipelineStepId = stepExecution.PipelineStepId,
+            JobExecutionId = stepExecution.JobExecutionId,
             Order = stepExecution.Order,
             Status = DeploymentStatus.Pending,
             StartedAt = null,
@@ -289,6 +290,23 @@ public class DeploymentService : IDeploymentService
         };
 
         await _stepExecutions.AddAsync(newStepExecution, ct);
+
+        // The step's job is queued again, to resume at the new attempt, and so is every job that was
+        // skipped after a failure; one still blocked by another failure is skipped again.
+        if (_jobExecutions is not null && stepExecution.JobExecutionId is { } stepJobId)
+        {
+            foreach (var job in await _jobExecutions.GetByExecutionAsync(execution.Id, ct))
+            {
+                if (job.Status == JobExecutionStatus.Skipped ||
+                    (job.Id == stepJobId && job.Status is JobExecutionStatus.Failed or JobExecutionStatus.Cancelled))
+                {
+                    job.Status = JobExecutionStatus.Queued;
+                    job.Error = null;
+                    job.FinishedAt = null;
+                    await _jobExecutions.TryUpdateAsync(job, ct);
+                }
+            }
+        }
 
         // A finished execution is reopened as Pending with cleared times so it gets picked up
         // again. A running one is left as it is.
