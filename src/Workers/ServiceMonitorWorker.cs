@@ -367,8 +367,10 @@ public sealed class ServiceMonitorWorker : BackgroundService
 
             string pattern = probe.ProcessPattern.Trim();
 
-            // Prefer PID first (pgrep can match its own bash process because the pattern appears in the command string)
-            string pgrepCommand = $"pgrep -o -f '{EscapeSingleQuotes(pattern)}' || true";
+            // Prefer PID first. The remote shell's command line holds the pattern too, so exec
+            // replaces the shell with pgrep, which never matches itself; otherwise a missing
+            // process would still be found as that shell. No match prints nothing.
+            string pgrepCommand = $"exec pgrep -o -f '{EscapeSingleQuotes(pattern)}'";
             string pgrepOut = await RunSshCommandAsync(client, pgrepCommand, ct);
             string pid = pgrepOut.Trim();
 

@@ -8,7 +8,7 @@ import threading
 import time
 
 from aiosmtpd.controller import Controller
-from aiosmtpd.smtp import AuthResult, LoginPassword
+from aiosmtpd.smtp import SMTP, AuthResult, LoginPassword, syntax
 
 mail_dir, port, user, password = sys.argv[1:5]
 
@@ -25,9 +25,22 @@ class Mailbox:
 
 def authenticate(server, session, envelope, mechanism, auth_data):
     ok = isinstance(auth_data, LoginPassword) and auth_data.login.decode() == user and auth_data.password.decode() == password
-    return AuthResult(success=ok)
+    return AuthResult(success=ok, auth_data=auth_data)
 
 
-Controller(Mailbox(), hostname="127.0.0.1", port=int(port), authenticator=authenticate,
-           auth_require_tls=False, auth_required=False).start()
+class CaseInsensitiveAuthSmtp(SMTP):
+    # Mechanism names ignore case (RFC 4954), and System.Net.Mail sends "AUTH login".
+    @syntax("AUTH <mechanism>")
+    async def smtp_AUTH(self, arg):
+        mechanism, _, rest = (arg or "").partition(" ")
+        return await super().smtp_AUTH(" ".join(filter(None, [mechanism.upper(), rest])))
+
+
+class MailController(Controller):
+    def factory(self):
+        return CaseInsensitiveAuthSmtp(self.handler, **self.SMTP_kwargs)
+
+
+MailController(Mailbox(), hostname="127.0.0.1", port=int(port), authenticator=authenticate,
+               auth_require_tls=False, auth_required=False).start()
 threading.Event().wait()
