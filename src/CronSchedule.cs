@@ -39,8 +39,9 @@ internal static class CronSchedule
 			return false;
 		}
 
-		// Enforces the strictly-later contract whatever the library returns.
-		if (occurrence <= afterUtc)
+		// Enforces the strictly-later contract whatever the library returns. An expression with
+		// no future occurrence comes back as DateTime.MaxValue, the end of the search, not thrown.
+		if (occurrence <= afterUtc || occurrence == DateTime.MaxValue)
 		{
 			return false;
 		}
