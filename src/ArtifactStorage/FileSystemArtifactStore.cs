@@ -63,8 +63,8 @@ public sealed class FileSystemArtifactStore : IArtifactStore
         var dir        = EnsureJobDirectory(executionId, jobKey);
         var targetPath = Path.Combine(dir, storedName);
 
-        await using var target = File.Create(targetPath);
-        await content.CopyToAsync(target, ct);
+        await using (var target = File.Create(targetPath))
+            await content.CopyToAsync(target, ct);
 
         var fi = new FileInfo(targetPath);
         return new ArtifactInfo(storedName, fi.Length, fi.LastWriteTimeUtc);

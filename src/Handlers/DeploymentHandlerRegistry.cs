@@ -9,7 +9,11 @@ namespace BrinoRex.WelroTor.Engine.Handlers;
 /// <summary>Finds the handler of a step by its HandlerType and runs it.</summary>
 public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
 {
-    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(5);
+    /// <summary>
+    /// Shorter than the executor's 5-second heartbeat window, which drops the calls inside it, so a
+    /// heartbeat goes out within a second of the window's end.
+    /// </summary>
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(1);
 
     private readonly Dictionary<string, IDeploymentHandler> _handlers;
     private readonly IDeploymentExecutionRepository _executions;
@@ -22,7 +26,7 @@ public sealed class DeploymentHandlerRegistry : IDeploymentHandlerRegistry
 
     /// <summary>
     /// Resolves the step's placeholders through <paramref name="context"/> and runs its handler,
-    /// publishing progress for the job every few seconds while it runs, which keeps the job's lease.
+    /// publishing progress for the job while it runs, which keeps the job's lease.
     /// A thrown failure, an unknown handler type included, becomes a failed result; cancellation of
     /// <paramref name="ct"/> is passed on. Secrets are masked in the step log and the error.
     /// </summary>

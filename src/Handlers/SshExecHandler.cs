@@ -161,7 +161,7 @@ public class SshExecHandler : IDeploymentHandler
 
                 // Write the decoded script to a temp file and invoke bash with that file.
                 // Use a shell token that stays on a single line so SSH.NET/bash handle it reliably.
-                remoteCommand = $"bash -lc \"tmp=$(mktemp /tmp/welrotor-sshexec-XXXXXX.sh) && echo '{scriptBase64}' | base64 --decode > \\\"$tmp\\\" && bash \\\"$tmp\\\"; rc=$?; rm -f \\\"$tmp\\\"; exit $rc\"";
+                remoteCommand = $"bash -lc \"tmp=\\$(mktemp /tmp/welrotor-sshexec-XXXXXX.sh) && echo '{scriptBase64}' | base64 --decode > \\\"\\$tmp\\\" && bash \\\"\\$tmp\\\"; rc=\\$?; rm -f \\\"\\$tmp\\\"; exit \\$rc\"";
             }
 
             // Build authentication methods

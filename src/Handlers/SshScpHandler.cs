@@ -386,9 +386,9 @@ public class SshScpHandler : IDeploymentHandler
     {
         // Determine destination path
         var destPath = Path.GetFullPath(destination);
-        // If the destination is an existing file, its parent folder is ensured. Otherwise the
-        // whole destination path is treated as a folder and created if it is missing.
-        var destDir = File.Exists(destPath) ? Path.GetDirectoryName(destPath) : destPath;
+        // Only the parent folder of the destination is ensured. A missing destination made a
+        // folder here would block the file download below; the folder download creates it itself.
+        var destDir = Path.GetDirectoryName(destPath);
 
         // Ensure destination directory exists
         if (!string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir))

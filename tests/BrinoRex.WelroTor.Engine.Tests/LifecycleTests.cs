@@ -90,7 +90,7 @@ public class LifecycleTests
     public async Task Heartbeats_keep_the_lease_of_a_job_whose_steps_each_outlast_a_heartbeat()
     {
         await using var engine = await StartAsync();
-        var pipeline = await engine.CreatePipelineAsync(null, Step("delay", new { seconds = 5.5 }), Step("delay", new { seconds = 5.5 }));
+        var pipeline = await engine.CreatePipelineAsync(null, Step("delay", new { seconds = 6.5 }), Step("delay", new { seconds = 6.5 }));
 
         var execution = await engine.RunAsync(pipeline.Id);
 
