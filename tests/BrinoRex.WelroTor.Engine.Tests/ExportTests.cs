@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.Versioning;
 using BrinoRex.WelroTor.Application;
 using BrinoRex.WelroTor.Domain;
@@ -21,12 +20,12 @@ public class ExportTests
     public async Task Git_checkout_lands_the_branch_tag_or_commit_in_the_target_path()
     {
         var repository = TempDirectory();
-        Shell(repository, "git init -q -b main && git config user.email test@example.test && git config user.name Test"
+        TestServers.Shell("git init -q -b main && git config user.email test@example.test && git config user.name Test"
             + " && echo one > version.txt && git add . && git commit -qm one && git tag v1"
             + " && echo two > version.txt && git commit -qam two"
             + " && git checkout -qb release && echo release > version.txt && git commit -qam release"
-            + " && git checkout -q main && echo three > version.txt && git commit -qam three");
-        var secondCommit = Shell(repository, "git rev-parse HEAD~1").Trim();
+            + " && git checkout -q main && echo three > version.txt && git commit -qam three", repository);
+        var secondCommit = TestServers.Shell("git rev-parse HEAD~1", repository).Trim();
         await using var engine = await StartAsync();
         await engine.Get<SeedDataService>().SeedAsync();
         var exports = engine.Get<IExportService>();
@@ -53,9 +52,9 @@ public class ExportTests
     public async Task Svn_checkout_lands_the_revision_or_head_in_a_cleaned_target_path()
     {
         var root = TempDirectory();
-        Shell(root, "svnadmin create repository && svn checkout -q file://$PWD/repository copy && cd copy"
+        TestServers.Shell("svnadmin create repository && svn checkout -q file://$PWD/repository copy && cd copy"
             + " && echo one > version.txt && svn add -q version.txt && svn commit -qm one"
-            + " && echo two > version.txt && svn commit -qm two");
+            + " && echo two > version.txt && svn commit -qm two", root);
         await using var engine = await StartAsync();
         await engine.Get<SeedDataService>().SeedAsync();
         var exports = engine.Get<IExportService>();
@@ -73,35 +72,20 @@ public class ExportTests
         Assert.False(File.Exists(Path.Combine(headTarget, "stale.txt")));
     }
 
-    [Fact]
-    public async Task Webapp_data_export_uploads_the_source_to_webapp_data_of_the_publisher()
+    [Theory]
+    [InlineData("webapp_data")]
+    [InlineData("www")]
+    public async Task Ftp_export_uploads_the_source_to_its_folder_of_the_publisher(string folder)
     {
         await using var engine = await StartAsync();
-        var publisher = await AddLocalPublisherAsync(engine, "Webapp Publisher");
-        var uploaded = Path.Combine(TestServers.FtpRoot, "webapp_data", publisher.ShortName);
+        var publisher = await AddLocalPublisherAsync(engine, "Export Publisher");
+        var uploaded = Path.Combine(TestServers.FtpRoot, folder, publisher.ShortName);
         try
         {
-            var execution = await engine.Get<IExportService>().ExportWebappDataAsync(publisher.Id, SourceFolder());
-
-            Assert.Equal(DeploymentStatus.Succeeded, (await engine.WaitAsync(execution.Id)).Status);
-            Assert.Equal("<h1>home</h1>", File.ReadAllText(Path.Combine(uploaded, "index.html")));
-            Assert.Equal("body {}", File.ReadAllText(Path.Combine(uploaded, "css", "site.css")));
-        }
-        finally
-        {
-            if (Directory.Exists(uploaded)) Directory.Delete(uploaded, recursive: true);
-        }
-    }
-
-    [Fact]
-    public async Task Webpage_export_uploads_the_source_to_www_of_the_publisher()
-    {
-        await using var engine = await StartAsync();
-        var publisher = await AddLocalPublisherAsync(engine, "Website Publisher");
-        var uploaded = Path.Combine(TestServers.FtpRoot, "www", publisher.ShortName);
-        try
-        {
-            var execution = await engine.Get<IExportService>().ExportWebpageAsync(publisher.Id, SourceFolder());
+            var exports = engine.Get<IExportService>();
+            var execution = folder == "www"
+                ? await exports.ExportWebpageAsync(publisher.Id, SourceFolder())
+                : await exports.ExportWebappDataAsync(publisher.Id, SourceFolder());
 
             Assert.Equal(DeploymentStatus.Succeeded, (await engine.WaitAsync(execution.Id)).Status);
             Assert.Equal("<h1>home</h1>", File.ReadAllText(Path.Combine(uploaded, "index.html")));
@@ -286,19 +270,5 @@ public class ExportTests
         Directory.CreateDirectory(Path.Combine(source, "css"));
         File.WriteAllText(Path.Combine(source, "css", "site.css"), "body {}");
         return source;
-    }
-
-    /// <summary>Runs a bash command in <paramref name="directory"/> and returns its output; a non-zero exit fails the test.</summary>
-    private static string Shell(string directory, string command)
-    {
-        using var process = Process.Start(new ProcessStartInfo("bash", ["-c", command])
-        {
-            WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true,
-        })!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{command} exited with {process.ExitCode}: {error}");
-        return output.Result;
     }
 }

@@ -222,7 +222,7 @@ public class HandlerTests
     public async Task Ssh_scp_tries_to_connect_as_often_as_configured_then_fails()
     {
         await using var engine = await StartAsync();
-        var port = FreePort();
+        var port = TestServers.FreePort();
         var file = Write(Path.Combine(TempDirectory(), "app.config"), "config");
         var pipeline = await engine.CreatePipelineAsync(null, Step("ssh.scp", new
         {
@@ -542,14 +542,14 @@ public class HandlerTests
         Assert.Equal(DeploymentStatus.Succeeded, execution.Status);
         var steps = await engine.StepsAsync(execution.Id);
         Assert.Contains($"[git.checkout] {http} at feature -> {Target("feature")}\n", steps[0].Log);
-        Assert.Equal("feature", Shell($"git -C {Target("feature")} for-each-ref '--format=%(refname:short)' refs/heads"));
+        Assert.Equal("feature", TestServers.Shell($"git -C {Target("feature")} for-each-ref '--format=%(refname:short)' refs/heads"));
         Assert.Equal("1\n", File.ReadAllText(Path.Combine(Target("tag"), "version.txt")));
         Assert.False(Directory.Exists(Path.Combine(Target("tag"), ".git")));
         Assert.Equal("1\n", File.ReadAllText(Path.Combine(Target("commit"), "version.txt")));
-        Assert.Equal(firstCommit, Shell($"git -C {Target("commit")} rev-parse HEAD"));
-        Assert.Equal("1", Shell($"git -C {Target("commit")} rev-list --count HEAD"));
+        Assert.Equal(firstCommit, TestServers.Shell($"git -C {Target("commit")} rev-parse HEAD"));
+        Assert.Equal("1", TestServers.Shell($"git -C {Target("commit")} rev-list --count HEAD"));
         Assert.Equal("1\n", File.ReadAllText(Path.Combine(Target("feature"), "version.txt")));
-        Assert.Equal(firstCommit, Shell($"git -C {Target("feature")} rev-parse HEAD"));
+        Assert.Equal(firstCommit, TestServers.Shell($"git -C {Target("feature")} rev-parse HEAD"));
         Assert.All(steps, step => Assert.Contains("[git.checkout] Checked out into ", step.Log));
     }
 
@@ -618,7 +618,7 @@ public class HandlerTests
         Assert.Contains($"[svn.checkout] file://{repository} at revision HEAD -> {target}\n", steps[1].Log);
         Assert.Contains("[svn.checkout] Checked out revision 2.", steps[1].Log);
         Assert.Equal("2\n", File.ReadAllText(Path.Combine(target, "version.txt")));
-        Assert.Equal("file://" + repository, Shell($"svn info --show-item url {target}"));
+        Assert.Equal("file://" + repository, TestServers.Shell($"svn info --show-item url {target}"));
     }
 
     [Fact]
@@ -671,11 +671,11 @@ public class HandlerTests
         var root = TempDirectory();
         var work = Path.Combine(root, "work");
         const string commit = "git -c user.name=Tester -c user.email=tester@example.com commit -q";
-        Shell($"git init -q -b main {work} && cd {work} && echo 1 > version.txt && git add version.txt && {commit} -m one && git tag v1");
-        var firstCommit = Shell($"git -C {work} rev-parse HEAD");
-        Shell($"cd {work} && echo 2 > version.txt && {commit} -am two && git checkout -q -b feature && echo feature > version.txt && {commit} -am three && git checkout -q main");
+        TestServers.Shell($"git init -q -b main {work} && cd {work} && echo 1 > version.txt && git add version.txt && {commit} -m one && git tag v1");
+        var firstCommit = TestServers.Shell($"git -C {work} rev-parse HEAD");
+        TestServers.Shell($"cd {work} && echo 2 > version.txt && {commit} -am two && git checkout -q -b feature && echo feature > version.txt && {commit} -am three && git checkout -q main");
         var origin = Path.Combine(root, "origin.git");
-        Shell($"git clone -q --bare {work} {origin} && git -C {origin} update-server-info");
+        TestServers.Shell($"git clone -q --bare {work} {origin} && git -C {origin} update-server-info");
         return (origin, firstCommit);
     }
 
@@ -685,7 +685,7 @@ public class HandlerTests
         var root = TempDirectory();
         var repository = Path.Combine(root, "repository");
         var work = Path.Combine(root, "work");
-        Shell($"svnadmin create {repository} && svn checkout -q file://{repository} {work} && cd {work} && echo 1 > version.txt && svn add -q version.txt && svn commit -q -m one && echo 2 > version.txt && svn commit -q -m two");
+        TestServers.Shell($"svnadmin create {repository} && svn checkout -q file://{repository} {work} && cd {work} && echo 1 > version.txt && svn add -q version.txt && svn commit -q -m one && echo 2 > version.txt && svn commit -q -m two");
         return repository;
     }
 
@@ -696,29 +696,6 @@ public class HandlerTests
         return path;
     }
 
-    /// <summary>Runs a command through /bin/sh and returns its trimmed output; a non-zero exit throws.</summary>
-    private static string Shell(string command)
-    {
-        var startInfo = new ProcessStartInfo("/bin/sh") { RedirectStandardOutput = true, RedirectStandardError = true };
-        startInfo.ArgumentList.Add("-c");
-        startInfo.ArgumentList.Add(command);
-        using var process = Process.Start(startInfo)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException($"'{command}' exited with {process.ExitCode}: {error}");
-        return output.Result.Trim();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>Serves the files of a folder on 127.0.0.1, asking for Basic credentials when a user is given.</summary>
     private sealed class FileServer : IDisposable
@@ -727,7 +704,7 @@ public class HandlerTests
 
         public FileServer(string root, string? user = null, string? password = null)
         {
-            Url = $"http://127.0.0.1:{FreePort()}/";
+            Url = $"http://127.0.0.1:{TestServers.FreePort()}/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             var authorization = user is null ? null : "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}"));
@@ -772,7 +749,7 @@ public class HandlerTests
             Write(Path.Combine(repository, "conf", "svnserve.conf"),
                 $"[general]\nanon-access = none\nauth-access = read\npassword-db = passwd\nrealm = {Guid.NewGuid():N}\n");
             Write(Path.Combine(repository, "conf", "passwd"), $"[users]\n{User} = {Password}\n");
-            var port = FreePort();
+            var port = TestServers.FreePort();
             var startInfo = new ProcessStartInfo("svnserve") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { "-d", "--foreground", "--listen-host", "127.0.0.1", "--listen-port", port.ToString(), "-r", Path.GetDirectoryName(repository)! })
                 startInfo.ArgumentList.Add(argument);

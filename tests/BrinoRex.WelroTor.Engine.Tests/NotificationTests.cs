@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using BrinoRex.WelroTor.Application;
@@ -61,7 +59,7 @@ public class NotificationTests
         var pipeline = await engine.CreatePipelineAsync(null, Step("mock", new { text = "deployed" }));
         var cipher = engine.Get<ISecretCipher>();
         var undecryptable = EmailChannel(pipeline.ProjectId, NewRecipient(), "Succeeded", "not-a-cipher-text");
-        var unreachable = EmailChannel(pipeline.ProjectId, NewRecipient(), "Succeeded", cipher.Protect(TestServers.SmtpPassword), ClosedPort());
+        var unreachable = EmailChannel(pipeline.ProjectId, NewRecipient(), "Succeeded", cipher.Protect(TestServers.SmtpPassword), TestServers.FreePort());
         var recipient = NewRecipient();
         var working = EmailChannel(pipeline.ProjectId, recipient, "Succeeded", cipher.Protect(TestServers.SmtpPassword));
         foreach (var channel in new[] { undecryptable, unreachable, working })
@@ -93,16 +91,6 @@ public class NotificationTests
             }),
             SecretCipher = secretCipher, IsEnabled = true,
         };
-
-    /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>Waits until the channel has at least <paramref name="count"/> receipts, since events are sent after the run's status is stored.</summary>
     private static async Task<IReadOnlyList<NotificationDeliveryReceipt>> ReceiptsAsync(TestEngine engine, Guid channelId, int count)

@@ -22,16 +22,6 @@ namespace BrinoRex.WelroTor.Engine.Tests;
 /// <summary>The self-contained rules of the engine, each through its own class.</summary>
 public class RuleTests
 {
-    /// <summary>A port on 127.0.0.1 that nothing listens on at the moment of the call.</summary>
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static string Requirement(string key, string op, string? value)
         => JsonSerializer.Serialize(new[] { new { key, op, value } });
 
@@ -357,7 +347,7 @@ public class RuleTests
     [InlineData("\"7\"", 7)]
     public async Task Closed_tcp_port_fails_naming_the_timeout_or_its_fallback(string timeoutJson, int seconds)
     {
-        var port = FreePort();
+        var port = TestServers.FreePort();
 
         var result = await _evaluator.EvaluateAsync(
             $$"""[{"type":"tcp.portOpen","host":"127.0.0.1","port":{{port}},"timeoutSeconds":{{timeoutJson}}}]""", CancellationToken.None);
@@ -384,7 +374,7 @@ public class RuleTests
     public async Task Http_get_to_a_closed_port_fails_as_an_error()
     {
         var (passed, message) = await _evaluator.EvaluateAsync(
-            Json(new { type = "http.get", url = $"http://127.0.0.1:{FreePort()}/" }), CancellationToken.None);
+            Json(new { type = "http.get", url = $"http://127.0.0.1:{TestServers.FreePort()}/" }), CancellationToken.None);
 
         Assert.False(passed);
         Assert.StartsWith("Assertion #1 (http.get) failed: HTTP GET error: ", message);
@@ -397,7 +387,7 @@ public class RuleTests
 
         private LoopbackHttpServer()
         {
-            BaseUrl = $"http://127.0.0.1:{FreePort()}";
+            BaseUrl = $"http://127.0.0.1:{TestServers.FreePort()}";
             _listener.Prefixes.Add(BaseUrl + "/");
             _listener.Start();
             _ = Task.Run(async () =>

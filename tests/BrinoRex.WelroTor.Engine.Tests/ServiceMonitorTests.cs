@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -257,7 +256,7 @@ public class ServiceMonitorTests
     private sealed class HttpServer : IDisposable
     {
         private readonly string _directory = TempDirectory();
-        private readonly int _port = FreePort();
+        private readonly int _port = TestServers.FreePort();
         private Process? _process;
 
         public string Url => $"http://{TestServers.Host}:{_port}/";
@@ -295,14 +294,5 @@ public class ServiceMonitorTests
         }
 
         public void Dispose() => Stop();
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

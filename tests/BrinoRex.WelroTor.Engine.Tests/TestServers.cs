@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
 namespace BrinoRex.WelroTor.Engine.Tests;
 
 /// <summary>The servers tests/servers/start runs on 127.0.0.1, and where their files are.</summary>
@@ -21,4 +25,30 @@ internal static class TestServers
 
     /// <summary>Where the SMTP server writes each message it accepts.</summary>
     public static string MailDirectory => Path.Combine(Root, "mail");
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on at the moment of the call.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Runs a command through bash, in <paramref name="directory"/> when given, and returns its trimmed output; a non-zero exit throws.</summary>
+    public static string Shell(string command, string? directory = null)
+    {
+        var startInfo = new ProcessStartInfo("bash", ["-c", command])
+        {
+            WorkingDirectory = directory ?? string.Empty, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        using var process = Process.Start(startInfo)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"'{command}' exited with {process.ExitCode}: {error}");
+        return output.Result.Trim();
+    }
 }
