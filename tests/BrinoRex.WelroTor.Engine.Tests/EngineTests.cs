@@ -55,6 +55,24 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task Step_assertions_run_after_the_step_with_settings_resolved_and_a_failing_one_fails_it()
+    {
+        await using var engine = await StartAsync();
+        var directory = TempDirectory();
+        var pipeline = await engine.CreatePipelineAsync($$"""{"outputDirectory": "{{directory}}"}""",
+            Step("mock", new { text = "checked" }, assertionsJson: """[{"type": "dir.exists", "path": "{{Environment.Settings.outputDirectory}}"}]"""),
+            Step("mock", new { text = "missing" }, assertionsJson: """[{"type": "file.exists", "path": "{{Environment.Settings.outputDirectory}}/none"}]"""));
+
+        var execution = await engine.RunAsync(pipeline.Id);
+
+        Assert.Equal(DeploymentStatus.Failed, execution.Status);
+        var steps = await engine.StepsAsync(execution.Id);
+        Assert.Equal(DeploymentStatus.Succeeded, steps[0].Status);
+        Assert.Contains("[assertions] All assertions passed.", steps[0].Log);
+        Assert.Equal($"Step assertions failed: Assertion #1 (file.exists) failed: File not found: {directory}/none", steps[1].Error);
+    }
+
+    [Fact]
     public async Task Seeding_twice_adds_nothing_the_second_time()
     {
         await using var engine = await StartAsync(start: false);
