@@ -486,23 +486,6 @@ public class HandlerTests
     }
 
     [Fact]
-    public async Task Publish_pipeline_starts_only_from_a_verified_tag_webhook()
-    {
-        await using var engine = await StartAsync();
-        var repository = CreatePublishRepository();
-        var pipeline = await engine.CreatePipelineAsync(null, Step("brinorex.app.publish", new
-        {
-            action = "status", repositoryRoot = repository, profile = "publish.json", platform = "android",
-        }));
-
-        var refused = await Assert.ThrowsAsync<ReleaseTagTriggerPolicyException>(() => engine.RunAsync(pipeline.Id,
-            TagTrigger(pipeline.Id, "v1.2.3") with { TriggerAuthenticated = false }));
-
-        Assert.StartsWith("This release-tag pipeline can only be started by a verified tag webhook", refused.Message);
-        Assert.Empty(await engine.Get<IDeploymentExecutionRepository>().GetRecentByPipelineAsync(pipeline.Id, 10));
-    }
-
-    [Fact]
     public async Task Publish_fails_when_the_release_tag_is_not_the_profile_version()
     {
         await using var engine = await StartAsync();

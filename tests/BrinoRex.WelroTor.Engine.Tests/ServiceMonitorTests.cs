@@ -235,7 +235,8 @@ public class ServiceMonitorTests
         var channel = new NotificationChannel
         {
             Id = Guid.NewGuid(), ProjectId = projectId, Name = "Monitor mail", Kind = NotificationChannelKind.Email, Events = MonitorEvents, IsEnabled = true,
-            ConfigJson = JsonSerializer.Serialize(new { host = TestServers.Host, port = TestServers.SmtpPort, from = "welrotor@example.test", to = new[] { recipient } }),
+            ConfigJson = JsonSerializer.Serialize(new { host = TestServers.Host, port = TestServers.SmtpPort, from = "welrotor@example.test", to = new[] { recipient }, username = TestServers.SmtpUser }),
+            SecretCipher = engine.Get<ISecretCipher>().Protect(TestServers.SmtpPassword),
         };
         await engine.Add<INotificationChannelRepository, NotificationChannel>(channel);
         return channel.Id;

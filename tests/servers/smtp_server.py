@@ -1,6 +1,6 @@
 # The SMTP server of the tests, on 127.0.0.1: every message it accepts is written to <mail dir> as
 # one .eml file, headed by the user name the client authenticated as (X-Authenticated-User).
-# AUTH (PLAIN or LOGIN, without TLS) is optional and accepts one user and password.
+# AUTH (PLAIN or LOGIN, without TLS) is required and accepts one user and password; others get 535 at once.
 # usage: python3 smtp_server.py <mail dir> <port> <user> <password>
 import os
 import sys
@@ -25,7 +25,7 @@ class Mailbox:
 
 def authenticate(server, session, envelope, mechanism, auth_data):
     ok = isinstance(auth_data, LoginPassword) and auth_data.login.decode() == user and auth_data.password.decode() == password
-    return AuthResult(success=ok, auth_data=auth_data)
+    return AuthResult(success=ok, handled=False, auth_data=auth_data)
 
 
 class CaseInsensitiveAuthSmtp(SMTP):
@@ -42,5 +42,5 @@ class MailController(Controller):
 
 
 MailController(Mailbox(), hostname="127.0.0.1", port=int(port), authenticator=authenticate,
-               auth_require_tls=False, auth_required=False).start()
+               auth_require_tls=False, auth_required=True).start()
 threading.Event().wait()
