@@ -25,6 +25,7 @@ public interface IDeploymentService
     Task<DeploymentExecution> RetryFromStepAsync(Guid executionId, int stepOrder, string triggeredBy, string? note = null, CancellationToken ct = default);
     Task<DeploymentExecution> RetryFailedJobsAsync(Guid executionId, string triggeredBy, string? note = null, CancellationToken ct = default);
     Task<bool> CancelStepAsync(Guid stepExecutionId, string triggeredBy, CancellationToken ct = default);
+    Task<bool> ApproveStepAsync(Guid stepExecutionId, string approvedBy, CancellationToken ct = default);
 }
 
 public interface IExportService

@@ -1,6 +1,7 @@
 using BrinoRex.WelroTor.Application;
 using BrinoRex.WelroTor.Domain;
 using BrinoRex.WelroTor.Engine.Execution;
+using BrinoRex.WelroTor.Engine.Scheduling;
 
 namespace BrinoRex.WelroTor.Engine.Services;
 
@@ -564,6 +565,48 @@ public class DeploymentService : IDeploymentService
 
                 await _executions.UpdateAsync(execution, ct);
             }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Approves a manual-approval gate that is waiting: its job succeeds and the execution takes the
+    /// job graph's status, so the scheduler claims the dependants. False when the job is no longer
+    /// Waiting, e.g. the timeout monitor aborted it first.
+    /// </summary>
+    public async Task<bool> ApproveStepAsync(Guid stepExecutionId, string approvedBy, CancellationToken ct = default)
+    {
+        var stepExecution = await _stepExecutions.GetByIdAsync(stepExecutionId, ct)
+            ?? throw new InvalidOperationException($"Step execution with ID '{stepExecutionId}' not found.");
+
+        if (stepExecution.Status != DeploymentStatus.Waiting || _jobExecutions is null || stepExecution.JobExecutionId is not { } jobId)
+        {
+            throw new InvalidOperationException($"Cannot approve step with status '{stepExecution.Status}'. Only approval gates that are waiting can be approved.");
+        }
+
+        // The job is settled first, through the version check, so an approve and the timeout
+        // monitor never both settle the same gate.
+        var job = await _jobExecutions.GetByIdAsync(jobId, ct);
+        if (job is null || job.Status != JobExecutionStatus.Waiting) return false;
+        job.Status = JobExecutionStatus.Succeeded;
+        job.FinishedAt = DateTimeOffset.UtcNow;
+        if (!await _jobExecutions.TryUpdateAsync(job, ct)) return false;
+
+        stepExecution.Status = DeploymentStatus.Approved;
+        stepExecution.FinishedAt = DateTimeOffset.UtcNow;
+        stepExecution.Log = (stepExecution.Log ?? string.Empty) + $"\nApproved by {approvedBy} at {DateTimeOffset.UtcNow:u}.";
+        await _stepExecutions.UpdateAsync(stepExecution, ct);
+
+        var execution = await _executions.GetByIdAsync(stepExecution.DeploymentExecutionId, ct);
+        if (execution != null)
+        {
+            execution.Status = JobGraphStatusEvaluator.Evaluate(await _jobExecutions.GetByExecutionAsync(execution.Id, ct));
+            if (execution.Status is DeploymentStatus.Succeeded or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
+            {
+                execution.FinishedAt ??= DateTimeOffset.UtcNow;
+            }
+            await _executions.UpdateAsync(execution, ct);
         }
 
         return true;

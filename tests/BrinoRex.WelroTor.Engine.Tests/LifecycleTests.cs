@@ -301,25 +301,37 @@ public class LifecycleTests
     }
 
     [Fact]
-    public async Task Approval_gate_is_parked_waiting_and_fails_the_run_once_its_window_passes()
+    public async Task Approval_gate_parks_the_run_until_approved_once_and_fails_it_once_its_window_passes()
     {
         await using var engine = await StartAsync();
         var gate = Job("gate", 1);
         var deploy = Job("deploy", 2, "gate");
         var pipeline = await CreateGraphAsync(engine, [gate, deploy],
             Step("manual.approval", new { }, jobId: gate.Id, timeoutMinutes: 1), Step("mock", new { text = "deploy" }, jobId: deploy.Id));
-        var execution = await engine.Get<IDeploymentService>().TriggerDeploymentAsync(new TriggerDeploymentRequest(pipeline.Id, "test"));
-
-        await engine.WaitAsync(execution.Id, e => e.Status == DeploymentStatus.Waiting);
+        var service = engine.Get<IDeploymentService>();
         var jobs = engine.Get<IDeploymentJobExecutionRepository>();
-        Assert.Equal(JobExecutionStatus.Waiting, (await jobs.GetByExecutionAsync(execution.Id)).Single(job => job.JobKey == "gate").Status);
         var stepRows = engine.Get<IDeploymentStepExecutionRepository>();
-        var waiting = Assert.Single(await stepRows.GetWaitingApprovalAsync());
-        await BackdateAsync(engine, waiting, TimeSpan.FromMinutes(2));
+        async Task<(DeploymentExecution, DeploymentStepExecution)> ParkAsync()
+        {
+            var execution = await service.TriggerDeploymentAsync(new TriggerDeploymentRequest(pipeline.Id, "test"));
+            await engine.WaitAsync(execution.Id, e => e.Status == DeploymentStatus.Waiting);
+            Assert.Equal(JobExecutionStatus.Waiting, (await jobs.GetByExecutionAsync(execution.Id)).Single(job => job.JobKey == "gate").Status);
+            return (execution, Assert.Single(await stepRows.GetWaitingApprovalAsync()));
+        }
 
+        var (approved, approvedGate) = await ParkAsync();
+        Assert.True(await service.ApproveStepAsync(approvedGate.Id, "release-manager"));
+        Assert.Equal(DeploymentStatus.Succeeded, (await engine.WaitAsync(approved.Id)).Status);
+        Assert.Contains("[mock] deploy", (await engine.StepsAsync(approved.Id))[1].Log);
+        Assert.Contains("Approved by release-manager at ", (await stepRows.GetByIdAsync(approvedGate.Id))!.Log);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApproveStepAsync(approvedGate.Id, "release-manager"));
+
+        var (execution, waiting) = await ParkAsync();
+        await BackdateAsync(engine, waiting, TimeSpan.FromMinutes(2));
         var monitor = engine.Services.GetServices<IHostedService>().OfType<StepTimeoutMonitor>().Single();
         using (var scope = engine.Services.CreateScope())
             await monitor.FailExpiredApprovalGatesAsync(scope, stepRows, engine.Get<IPipelineStepRepository>(), CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApproveStepAsync(waiting.Id, "release-manager"));
 
         Assert.Equal(DeploymentStatus.Failed, (await engine.Get<IDeploymentExecutionRepository>().GetByIdAsync(execution.Id))!.Status);
         var statuses = (await jobs.GetByExecutionAsync(execution.Id)).ToDictionary(job => job.JobKey, job => job.Status);
