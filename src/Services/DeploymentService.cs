@@ -602,6 +602,12 @@ public class DeploymentService : IDeploymentService
         if (execution != null)
         {
             execution.Status = JobGraphStatusEvaluator.Evaluate(await _jobExecutions.GetByExecutionAsync(execution.Id, ct));
+            // The scheduler sets the start time only when it moves a run to Running itself, and a run
+            // that waited at its first job was never Running before.
+            if (execution.Status == DeploymentStatus.Running)
+            {
+                execution.StartedAt ??= DateTimeOffset.UtcNow;
+            }
             if (execution.Status is DeploymentStatus.Succeeded or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
             {
                 execution.FinishedAt ??= DateTimeOffset.UtcNow;

@@ -321,7 +321,9 @@ public class LifecycleTests
 
         var (approved, approvedGate) = await ParkAsync();
         Assert.True(await service.ApproveStepAsync(approvedGate.Id, "release-manager"));
-        Assert.Equal(DeploymentStatus.Succeeded, (await engine.WaitAsync(approved.Id)).Status);
+        var finished = await engine.WaitAsync(approved.Id);
+        Assert.Equal(DeploymentStatus.Succeeded, finished.Status);
+        Assert.NotNull(finished.StartedAt);
         Assert.Contains("[mock] deploy", (await engine.StepsAsync(approved.Id))[1].Log);
         Assert.Contains("Approved by release-manager at ", (await stepRows.GetByIdAsync(approvedGate.Id))!.Log);
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApproveStepAsync(approvedGate.Id, "release-manager"));
