@@ -161,10 +161,10 @@ public sealed class ExecutionEnvironmentContextLoader
                 property => property.Value.Clone(),
                 StringComparer.OrdinalIgnoreCase);
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or ArgumentException or InvalidOperationException)
         {
-            // Malformed settings are logged and treated as having no settings, so the run goes
-            // ahead.
+            // Malformed settings, a root that is no object or keys differing only by case are
+            // logged and treated as having no settings, so the run goes ahead.
             _logger.LogWarning(ex,
                 "Failed to parse environment settings JSON for environment {EnvironmentId}",
                 environmentId);

@@ -149,10 +149,10 @@ public sealed class JobStepExecutor
                 }, ct);
 
                 DateTimeOffset leaseExpiresAt = claim.Job.LeaseUntil!.Value;
-                // The lease length is what remains of the claim when the step starts. For example,
-                // a claim expiring at 12:10:00 with a step starting at 12:08:00 gives a 2 minute
-                // TTL, so a heartbeat at 12:08:30 moves expiry to 12:10:30.
-                TimeSpan leaseTtl = leaseExpiresAt - DateTimeOffset.UtcNow;
+                // Each heartbeat renews the full lease that a claim grants, so a step that starts
+                // late in the lease never gets a short or negative TTL. For example, a heartbeat at
+                // 12:08:30 moves expiry to 12:10:30.
+                TimeSpan leaseTtl = JobScheduler.LeaseDuration;
                 DateTimeOffset lastHeartbeat = DateTimeOffset.UtcNow;
                 JobStepContext jobStepContext = new(
                     JobId: job.Id,

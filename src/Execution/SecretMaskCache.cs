@@ -37,8 +37,8 @@ public sealed class SecretMaskCache
         var steps = scope.ServiceProvider.GetRequiredService<IPipelineStepRepository>();
         var loader = scope.ServiceProvider.GetRequiredService<ExecutionEnvironmentContextLoader>();
 
-        // Starts empty. If the job or execution is missing, or loading throws
-        // InvalidOperationException, this empty masker is cached and reused until Evict.
+        // Starts empty. If the job or execution is missing, this empty masker is cached and reused
+        // until Evict. A load that throws caches nothing, so no log is written with an empty masker.
         var masker = new SecretLogMasker();
         var job = await jobs.GetByIdAsync(jobExecutionId, ct);
         if (job is not null)
@@ -55,7 +55,8 @@ public sealed class SecretMaskCache
                 }
                 catch (InvalidOperationException)
                 {
-                    // Inventory preview unavailable — fall back to empty masker.
+                    // The job's secrets are unknown: an empty masker would write them unmasked.
+                    throw;
                 }
             }
         }

@@ -69,7 +69,8 @@ public sealed class DockerRunHandler : IDeploymentHandler
         string command = BuildCommand(config);
 
         context.StepExecution.Log ??= string.Empty;
-        context.StepExecution.Log += $"[{Type}] {command}\n";
+        // Env values can carry credentials, so the logged command shows only their keys.
+        context.StepExecution.Log += $"[{Type}] {BuildCommand(config with { Env = config.Env?.ToDictionary(e => e.Key, _ => "***") })}\n";
 
         // The working directory is null, and the timeout defaults to 600 seconds when not set.
         await _runShell(

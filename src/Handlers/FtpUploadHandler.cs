@@ -174,12 +174,14 @@ public class FtpUploadHandler : IDeploymentHandler
             {
                 // Only this copy observes ct; the request-stream and response calls take no token.
                 await fileStream.CopyToAsync(requestStream, ct);
+            }
 
-                using (var response = (FtpWebResponse)await request.GetResponseAsync())
-                {
-                    context.StepExecution.Log += $"[ftp.upload] File uploaded: {response.StatusDescription}\n";
-                    response.Close();
-                }
+            // The server replies once the data connection closes, so the request stream is
+            // closed before the response is read.
+            using (var response = (FtpWebResponse)await request.GetResponseAsync())
+            {
+                context.StepExecution.Log += $"[ftp.upload] File uploaded: {response.StatusDescription}\n";
+                response.Close();
             }
         }
     }

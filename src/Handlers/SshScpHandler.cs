@@ -124,7 +124,8 @@ public class SshScpHandler : IDeploymentHandler
         var destination = config.Destination.Trim();
         var port = ResolvePort(config.Port);
         var timeoutSeconds = config.TimeoutSeconds ?? 300;
-        var retryCount = config.RetryCount ?? 1;
+        // At least one connection attempt is made, whatever retryCount says.
+        var retryCount = Math.Max(config.RetryCount ?? 1, 1);
         var retryDelaySeconds = config.RetryDelaySeconds ?? 2;
         var recursive = config.Recursive ?? false;
         var preservePermissions = config.PreservePermissions ?? false;
@@ -403,8 +404,8 @@ public class SshScpHandler : IDeploymentHandler
         {
             try
             {
-                // Try to download as file first
-                var fileInfo = new FileInfo(destPath);
+                // Try to download as file first; an existing folder receives it under its own name.
+                var fileInfo = new FileInfo(Directory.Exists(destPath) ? Path.Combine(destPath, Path.GetFileName(source)) : destPath);
                 if (fileInfo.Directory != null && !fileInfo.Directory.Exists)
                 {
                     fileInfo.Directory.Create();
@@ -590,11 +591,12 @@ public class SshScpHandler : IDeploymentHandler
         // most 4 s in total between connects.
         for (var attempt = 1; attempt <= retryCount; attempt++)
         {
+            ScpClient? client = null;
             try
             {
                 context.StepExecution.Log += $"[ssh.scp] Connecting to {host}:{port} (attempt {attempt}/{retryCount})...\n";
 
-                var client = new ScpClient(connectionInfo);
+                client = new ScpClient(connectionInfo);
 
                 await Task.Run(() =>
                 {
@@ -617,6 +619,7 @@ public class SshScpHandler : IDeploymentHandler
             }
             catch (Exception ex)
             {
+                client?.Dispose();
                 lastException = ex;
 
                 if (attempt < retryCount)

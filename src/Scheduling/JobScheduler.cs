@@ -175,6 +175,7 @@ public sealed class JobScheduler
                         execution.Note,
                         "Execution predates immutable definition snapshots and contains a store-capable publish step. Create a new verified release execution.");
                     await _executions.UpdateAsync(execution, ct);
+                    await NotifyAsync(execution, DeploymentEventKind.Failed, ct);
                     continue;
                 }
             }

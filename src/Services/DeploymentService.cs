@@ -84,8 +84,8 @@ public class DeploymentService : IDeploymentService
             TriggeredBy = request.TriggeredBy,
             Note = request.Notes,
             TriggerKind = request.TriggerKind,
-            TriggerRef = request.TriggerRef,
-            TriggerCommitSha = request.TriggerCommitSha,
+            TriggerRef = request.TriggerRef?.Trim(),
+            TriggerCommitSha = request.TriggerCommitSha?.Trim(),
             TriggerEvent = request.TriggerEvent,
             TriggerIdempotencyKey = request.IdempotencyKey,
             DefinitionSnapshotJson = definitionSnapshot

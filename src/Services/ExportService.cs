@@ -273,24 +273,30 @@ public class ExportService : IExportService
         await _pipelineRepository.AddAsync(pipeline, ct);
 
         // This is the same upload as the webapp data export, but into the web root, e.g. ShortName
-        // "acme" gives "/www/acme/".
-        var step = new PipelineStep
+        // "acme" gives "/www/acme/". A file list uploads only those files, each in one step to its
+        // own place under the web root, e.g. "css/site.css" to "/www/acme/css/site.css".
+        var files = fileList is { Count: > 0 } ? fileList : [""];
+        for (var i = 0; i < files.Count; i++)
         {
-            Id = Guid.NewGuid(),
-            PipelineId = pipeline.Id,
-            Order = 1,
-            Name = "FTP Upload to MI",
-            HandlerType = "ftp.upload",
-            HandlerConfigJson = JsonSerializer.Serialize(new
+            var file = files[i].Replace('\\', '/').TrimStart('/');
+            var step = new PipelineStep
             {
-                host = publisher.MiFtpHost,
-                user = publisher.MiFtpUser,
-                password = publisher.MiFtpPass,
-                source = sourcePath,
-                destination = $"/www/{publisher.ShortName}/"
-            })
-        };
-        await _pipelineStepRepository.AddAsync(step, ct);
+                Id = Guid.NewGuid(),
+                PipelineId = pipeline.Id,
+                Order = i + 1,
+                Name = "FTP Upload to MI",
+                HandlerType = "ftp.upload",
+                HandlerConfigJson = JsonSerializer.Serialize(new
+                {
+                    host = publisher.MiFtpHost,
+                    user = publisher.MiFtpUser,
+                    password = publisher.MiFtpPass,
+                    source = Path.Combine(sourcePath, file),
+                    destination = $"/www/{publisher.ShortName}/{file}"
+                })
+            };
+            await _pipelineStepRepository.AddAsync(step, ct);
+        }
 
         var request = new TriggerDeploymentRequest(
             PipelineId: pipeline.Id,

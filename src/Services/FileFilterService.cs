@@ -144,7 +144,8 @@ public class FileFilterService : IFileFilterService
         // IMPORTANT: Use StringComparison.OrdinalIgnoreCase for path matching
         foreach (var excludedSegment in _excludedPathSegments)
         {
-            if (normalizedPath.Contains(excludedSegment, StringComparison.OrdinalIgnoreCase))
+            // A leading slash lets a relative path's first folder match, e.g. "logs/today.txt".
+            if (("/" + normalizedPath).Contains(excludedSegment, StringComparison.OrdinalIgnoreCase))
             {
                 // Additional check: for directory exclusions (ending with /),
                 // ensure fileName is not exactly "index.html" or "index.htm"
@@ -210,7 +211,7 @@ public class FileFilterService : IFileFilterService
         lock (_cacheLock)
         {
             // The lock is released before the await, so it is never held across I/O. Two
-            // concurrent misses both query the repository and the later write wins. The cached
+            // concurrent misses both query the repository and the first write is kept. The cached
             // list instance itself is returned.
             if (_blacklistCache.TryGetValue(publisherId, out var blacklist))
                 return blacklist;
@@ -220,7 +221,9 @@ public class FileFilterService : IFileFilterService
 
         lock (_cacheLock)
         {
-            _blacklistCache[publisherId] = paths;
+            // A list cached during the read, e.g. by UpdateBlacklistAsync, is newer and is kept.
+            if (!_blacklistCache.TryAdd(publisherId, paths))
+                paths = _blacklistCache[publisherId];
         }
 
         return paths;

@@ -336,8 +336,8 @@ public sealed class AppleAppStoreConnector : IStorePublisherConnector
         return rawStatus?.ToUpperInvariant() switch
         {
             "PREPARE_FOR_SUBMISSION" or "DEVELOPER_REJECTED" => StoreReleaseState.Submitted,
-            "WAITING_FOR_REVIEW" or "WAITING_FOR_EXPORT_COMPLIANCE" or "PROCESSING" => StoreReleaseState.InReview,
-            "IN_REVIEW" or "READY_TO_SUBMIT" => StoreReleaseState.Approved,
+            "WAITING_FOR_REVIEW" or "WAITING_FOR_EXPORT_COMPLIANCE" or "PROCESSING" or "IN_REVIEW" => StoreReleaseState.InReview,
+            "READY_TO_SUBMIT" => StoreReleaseState.Approved,
             "PENDING_DEVELOPER_RELEASE" => StoreReleaseState.Released,
             "READY_FOR_SALE" or "VALID" => StoreReleaseState.Released,
             "REJECTED" or "METADATA_REJECTED" or "INVALID" => StoreReleaseState.Rejected,

@@ -53,7 +53,7 @@ public sealed class GooglePlayConnector : IStorePublisherConnector
                 ExternalAppId: externalAppId,
                 Name: string.IsNullOrWhiteSpace(title) ? externalAppId : title!,
                 Description: null,
-                IconUrl: externalAppId,
+                IconUrl: null,
                 Raw: null);
         }
         finally

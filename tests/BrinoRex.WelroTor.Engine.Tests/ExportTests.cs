@@ -75,7 +75,8 @@ public class ExportTests
     [Theory]
     [InlineData("webapp_data")]
     [InlineData("www")]
-    public async Task Ftp_export_uploads_the_source_to_its_folder_of_the_publisher(string folder)
+    [InlineData("www", "css/site.css")]
+    public async Task Ftp_export_uploads_the_source_to_its_folder_of_the_publisher(string folder, string? listed = null)
     {
         await using var engine = await StartAsync();
         var publisher = await AddLocalPublisherAsync(engine, "Export Publisher");
@@ -84,11 +85,12 @@ public class ExportTests
         {
             var exports = engine.Get<IExportService>();
             var execution = folder == "www"
-                ? await exports.ExportWebpageAsync(publisher.Id, SourceFolder())
+                ? await exports.ExportWebpageAsync(publisher.Id, SourceFolder(), listed is null ? null : [listed])
                 : await exports.ExportWebappDataAsync(publisher.Id, SourceFolder());
 
             Assert.Equal(DeploymentStatus.Succeeded, (await engine.WaitAsync(execution.Id)).Status);
-            Assert.Equal("<h1>home</h1>", File.ReadAllText(Path.Combine(uploaded, "index.html")));
+            var index = Path.Combine(uploaded, "index.html");
+            Assert.Equal(listed is null ? "<h1>home</h1>" : null, File.Exists(index) ? File.ReadAllText(index) : null);
             Assert.Equal("body {}", File.ReadAllText(Path.Combine(uploaded, "css", "site.css")));
         }
         finally
@@ -202,7 +204,7 @@ public class ExportTests
         Assert.All(new[]
         {
             "site/Thumbs.db", "site/DOWN", "docs/report.tar.pre", "site/.svn/entries", "site/serials",
-            "site/downloads/setup.exe", @"site\logs\today.txt",
+            "site/downloads/setup.exe", @"site\logs\today.txt", "logs/today.txt",
         }, path => Assert.True(filter.ShouldExclude(path), path));
         Assert.All(new[]
         {

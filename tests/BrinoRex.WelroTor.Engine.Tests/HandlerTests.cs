@@ -200,7 +200,8 @@ public class HandlerTests
             Step("ssh.scp", Config("upload", file, remote + "/config/")),
             Step("ssh.scp", Config("upload", site, remote + "/site", recursive: true)),
             Step("ssh.scp", Config("download", remote + "/config/app.config", Path.Combine(download, "app.config"))),
-            Step("ssh.scp", Config("download", remote + "/site", Path.Combine(download, "site"), recursive: true)));
+            Step("ssh.scp", Config("download", remote + "/site", Path.Combine(download, "site"), recursive: true)),
+            Step("ssh.scp", Config("download", remote + "/config/app.config", Path.Combine(download, "site"))));
 
         var execution = await engine.RunAsync(pipeline.Id);
 
@@ -216,6 +217,7 @@ public class HandlerTests
         Assert.Equal("index", File.ReadAllText(Path.Combine(download, "site", "index.html")));
         Assert.Equal("css", File.ReadAllText(Path.Combine(download, "site", "css", "site.css")));
         Assert.Contains("[ssh.scp] Directory downloaded successfully (8 B)", steps[3].Log);
+        Assert.Equal("config", File.ReadAllText(Path.Combine(download, "site", "app.config")));
     }
 
     [Fact]
@@ -256,7 +258,8 @@ public class HandlerTests
 
         Assert.Equal(DeploymentStatus.Succeeded, execution.Status);
         var step = Assert.Single(await engine.StepsAsync(execution.Id));
-        Assert.Contains("[docker.run] docker run --rm --pull always -e 'STAGE=test' -v '/srv/sql:/sql' -w '/sql' --network 'host' --name 'migrate' 'postgres:16' psql -f migrate.sql '--echo-all'\n", step.Log);
+        // The logged command hides env values, which can carry credentials; the stand-in echoes its arguments.
+        Assert.Contains("[docker.run] docker run --rm --pull always -e 'STAGE=***' -v '/srv/sql:/sql' -w '/sql' --network 'host' --name 'migrate' 'postgres:16' psql -f migrate.sql '--echo-all'\n", step.Log);
         Assert.Contains("[docker.run] docker run --rm --pull always -e STAGE=test -v /srv/sql:/sql -w /sql --network host --name migrate postgres:16 psql -f migrate.sql --echo-all\n", step.Log);
     }
 

@@ -90,13 +90,23 @@ public class LifecycleTests
     public async Task Heartbeats_keep_the_lease_of_a_job_whose_steps_each_outlast_a_heartbeat()
     {
         await using var engine = await StartAsync();
-        var pipeline = await engine.CreatePipelineAsync(null, Step("delay", new { seconds = 6.5 }), Step("delay", new { seconds = 6.5 }));
+        var pipeline = await engine.CreatePipelineAsync(null, Step("delay", new { seconds = 9 }), Step("delay", new { seconds = 6.5 }));
+        var jobs = engine.Get<IDeploymentJobExecutionRepository>();
+        // How long each lease the job held had left when it was first seen: the claim's, then one per step's heartbeat,
+        // which renews the full lease however late in the lease its step started.
+        var leases = new Dictionary<DateTimeOffset, TimeSpan>();
 
-        var execution = await engine.RunAsync(pipeline.Id);
+        var execution = await engine.WaitAsync((await engine.Get<IDeploymentService>().TriggerDeploymentAsync(new TriggerDeploymentRequest(pipeline.Id, "test"))).Id, e =>
+        {
+            if (jobs.GetByExecutionAsync(e.Id).Result.SingleOrDefault()?.LeaseUntil is { } until) leases.TryAdd(until, until - DateTimeOffset.UtcNow);
+            return e.Status is not (DeploymentStatus.Pending or DeploymentStatus.Running);
+        });
 
         Assert.Equal(DeploymentStatus.Succeeded, execution.Status);
-        var job = Assert.Single(await engine.Get<IDeploymentJobExecutionRepository>().GetByExecutionAsync(execution.Id));
+        var job = Assert.Single(await jobs.GetByExecutionAsync(execution.Id));
         Assert.Equal("Running step 'delay'.", job.Progress);
+        Assert.Equal(3, leases.Count);
+        Assert.All(leases.Values, left => Assert.InRange(left.TotalSeconds, 119, 120));
     }
 
     [Fact]

@@ -188,7 +188,7 @@ public class StoreConnectorTests
         var details = (await google.GetAppDetailsAsync(account, "com.example.shop"))!;
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => google.GetAppDetailsAsync(account, "com.example.broken"));
 
-        Assert.Equal(("com.example.shop", "Shop"), (details.ExternalAppId, details.Name));
+        Assert.Equal(("com.example.shop", "Shop", (string?)null), (details.ExternalAppId, details.Name, details.IconUrl));
         Assert.Equal("""Google Play API error: 500 Internal Server Error. {"error":{"message":"backend down"}}""", failure.Message);
         Assert.Equal(
             [
