@@ -1,14 +1,4 @@
-using Microsoft.Extensions.DependencyInjection;
-using BrinoRex.WelroTor.Application;
-using BrinoRex.WelroTor.Domain;
-using System.Buffers.Text;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Net.Mime;
-using System.Net.Sockets;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading.Channels;
 
 namespace BrinoRex.WelroTor.Engine;
 

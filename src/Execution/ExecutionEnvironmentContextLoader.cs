@@ -154,9 +154,7 @@ public sealed class ExecutionEnvironmentContextLoader
             // Clone is required because the elements would otherwise point into this document,
             // which is disposed on return.
             using var document = JsonDocument.Parse(settingsJson);
-            var root = document.RootElement;
-
-            return root.EnumerateObject().ToDictionary(
+            return document.RootElement.EnumerateObject().ToDictionary(
                 property => property.Name,
                 property => property.Value.Clone(),
                 StringComparer.OrdinalIgnoreCase);

@@ -273,7 +273,7 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
                 throw new InvalidOperationException($"{HandlerType} requires action, repositoryRoot, profile, and platform.");
             }
 
-            var resolved = config with
+            return config with
             {
                 Project = ResolveOptionalPlaceholder(config.Project),
                 Destination = ResolveOptionalPlaceholder(config.Destination),
@@ -296,7 +296,6 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
                     AppleMacCatalystProvisioningProfileBase64 = ResolveOptionalPlaceholder(config.Secrets.AppleMacCatalystProvisioningProfileBase64),
                 },
             };
-            return resolved;
         }
         catch (JsonException exception)
         {

@@ -372,8 +372,7 @@ public class SshScpHandler : IDeploymentHandler
             }
             else
             {
-                var errorOutput = command.Error ?? "";
-                context.StepExecution.Log += $"[ssh.scp] Warning: Failed to create remote directory (exit {command.ExitStatus}): {errorOutput}\n";
+                context.StepExecution.Log += $"[ssh.scp] Warning: Failed to create remote directory (exit {command.ExitStatus}): {command.Error}\n";
             }
         }
         catch (Exception ex)

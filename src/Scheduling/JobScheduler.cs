@@ -405,7 +405,7 @@ public sealed class JobScheduler
 
         // Steps are an ordered list, so a job's scope is the set of steps whose group matches.
         return orderedPipelineSteps
-            .Where(s => (s.JobId == null ? null : (Guid?)s.JobId) == job.PipelineJobId)
+            .Where(s => s.JobId == job.PipelineJobId)
             .ToList();
     }
 

@@ -316,10 +316,9 @@ internal static class JwtUtils
     /// </summary>
     public static string Base64UrlEncode(byte[] bytes)
     {
-        var text = Convert.ToBase64String(bytes)
+        return Convert.ToBase64String(bytes)
             .TrimEnd('=')
             .Replace('+', '-')
             .Replace('/', '_');
-        return text;
     }
 }

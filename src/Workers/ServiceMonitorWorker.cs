@@ -147,7 +147,6 @@ public sealed class ServiceMonitorWorker : BackgroundService
             // null) and some probe resolved to a project.
             if (notifier is not null && projectId.HasValue)
             {
-                Guid resolvedProjectId = projectId.Value;
                 var eventKind = ResolveMonitorEvent(previousStatus, monitor.LastStatus, monitor.LastDetails);
                 if (eventKind is not null)
                 {
@@ -158,7 +157,7 @@ public sealed class ServiceMonitorWorker : BackgroundService
                         "service-monitor",
                         $"{monitor.Name}: {monitor.LastSummary}",
                         monitor.LastCheckedAt ?? DateTimeOffset.UtcNow,
-                        resolvedProjectId), ct);
+                        projectId.Value), ct);
                 }
             }
         }
@@ -387,10 +386,9 @@ public sealed class ServiceMonitorWorker : BackgroundService
             string etimesOut = pid.All(char.IsAsciiDigit)
                 ? await RunSshCommandAsync(client, etimesCommand, ct)
                 : string.Empty;
-            string etimesText = etimesOut.Trim();
 
             long? uptime = null;
-            if (long.TryParse(etimesText, out long sec))
+            if (long.TryParse(etimesOut.Trim(), out long sec))
             {
                 uptime = sec;
             }
@@ -432,8 +430,7 @@ public sealed class ServiceMonitorWorker : BackgroundService
             return (false, $"[pipeline.latest] No execution for {pipeline.Key}");
         }
 
-        bool healthy = IsPipelineHealthy(latest.Status);
-        return healthy
+        return IsPipelineHealthy(latest.Status)
             ? (true, $"[pipeline.latest] OK {pipeline.Key} {latest.Status} execution={latest.Id}")
             : (false, $"[pipeline.latest] FAIL {pipeline.Key} {latest.Status} execution={latest.Id}");
     }
