@@ -252,7 +252,7 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
     /// still holds an {{Environment. placeholder becomes null, so it is treated as unset rather
     /// than used as literal text.
     /// </summary>
-    static BrinoRexAppPublishHandler.Config Parse(string json)
+    static Config Parse(string json)
     {
         if (string.IsNullOrWhiteSpace(json))
             throw new InvalidOperationException($"{HandlerType} requires handler config JSON.");
@@ -275,25 +275,25 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
 
             return config with
             {
-                Project = ResolveOptionalPlaceholder(config.Project),
-                Destination = ResolveOptionalPlaceholder(config.Destination),
-                Configuration = ResolveOptionalPlaceholder(config.Configuration),
-                OutputDirectory = ResolveOptionalPlaceholder(config.OutputDirectory),
-                ArtifactSearchRoot = ResolveOptionalPlaceholder(config.ArtifactSearchRoot),
-                ReceiptPath = ResolveOptionalPlaceholder(config.ReceiptPath),
-                SubmissionId = ResolveOptionalPlaceholder(config.SubmissionId),
-                ResultPath = ResolveOptionalPlaceholder(config.ResultPath),
+                Project = NullIfPlaceholder(config.Project),
+                Destination = NullIfPlaceholder(config.Destination),
+                Configuration = NullIfPlaceholder(config.Configuration),
+                OutputDirectory = NullIfPlaceholder(config.OutputDirectory),
+                ArtifactSearchRoot = NullIfPlaceholder(config.ArtifactSearchRoot),
+                ReceiptPath = NullIfPlaceholder(config.ReceiptPath),
+                SubmissionId = NullIfPlaceholder(config.SubmissionId),
+                ResultPath = NullIfPlaceholder(config.ResultPath),
                 Secrets = config.Secrets is null ? null : config.Secrets with
                 {
-                    ApplePrivateKey = ResolveOptionalPlaceholder(config.Secrets.ApplePrivateKey),
-                    GoogleServiceAccountJson = ResolveOptionalPlaceholder(config.Secrets.GoogleServiceAccountJson),
-                    MicrosoftClientSecret = ResolveOptionalPlaceholder(config.Secrets.MicrosoftClientSecret),
-                    AndroidSigningPassword = ResolveOptionalPlaceholder(config.Secrets.AndroidSigningPassword),
-                    AndroidKeystoreBase64 = ResolveOptionalPlaceholder(config.Secrets.AndroidKeystoreBase64),
-                    AppleSigningP12Base64 = ResolveOptionalPlaceholder(config.Secrets.AppleSigningP12Base64),
-                    AppleSigningP12Password = ResolveOptionalPlaceholder(config.Secrets.AppleSigningP12Password),
-                    AppleIosProvisioningProfileBase64 = ResolveOptionalPlaceholder(config.Secrets.AppleIosProvisioningProfileBase64),
-                    AppleMacCatalystProvisioningProfileBase64 = ResolveOptionalPlaceholder(config.Secrets.AppleMacCatalystProvisioningProfileBase64),
+                    ApplePrivateKey = NullIfPlaceholder(config.Secrets.ApplePrivateKey),
+                    GoogleServiceAccountJson = NullIfPlaceholder(config.Secrets.GoogleServiceAccountJson),
+                    MicrosoftClientSecret = NullIfPlaceholder(config.Secrets.MicrosoftClientSecret),
+                    AndroidSigningPassword = NullIfPlaceholder(config.Secrets.AndroidSigningPassword),
+                    AndroidKeystoreBase64 = NullIfPlaceholder(config.Secrets.AndroidKeystoreBase64),
+                    AppleSigningP12Base64 = NullIfPlaceholder(config.Secrets.AppleSigningP12Base64),
+                    AppleSigningP12Password = NullIfPlaceholder(config.Secrets.AppleSigningP12Password),
+                    AppleIosProvisioningProfileBase64 = NullIfPlaceholder(config.Secrets.AppleIosProvisioningProfileBase64),
+                    AppleMacCatalystProvisioningProfileBase64 = NullIfPlaceholder(config.Secrets.AppleMacCatalystProvisioningProfileBase64),
                 },
             };
         }
@@ -307,7 +307,7 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
     /// Any occurrence of the placeholder, case-insensitive and anywhere in the value, counts. The
     /// value is not substituted.
     /// </summary>
-    private static string? ResolveOptionalPlaceholder(string? value) =>
+    private static string? NullIfPlaceholder(string? value) =>
         value?.Contains("{{Environment.", StringComparison.OrdinalIgnoreCase) == true ? null : value;
 
     private static bool HasEnvironmentPlaceholder(string value) =>

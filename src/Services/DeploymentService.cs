@@ -70,7 +70,7 @@ public class DeploymentService : IDeploymentService
         await EnsureReleaseTagTriggerAsync(pipeline, request, ct);
 
         // Snapshot the fully expanded job graph.
-        var definitionSnapshot = await ExecutionDefinitionSnapshot.CaptureAsync(
+        var definitionSnapshotJson = await ExecutionDefinitionSnapshot.CaptureAsync(
             pipeline, _pipelineSteps, _pipelineJobs, _environments, _environmentSecrets, ct).ConfigureAwait(false);
 
         // The definition is frozen here. Every retry of this execution reuses the same snapshot
@@ -88,7 +88,7 @@ public class DeploymentService : IDeploymentService
             TriggerCommitSha = request.TriggerCommitSha?.Trim(),
             TriggerEvent = request.TriggerEvent,
             TriggerIdempotencyKey = request.IdempotencyKey,
-            DefinitionSnapshotJson = definitionSnapshot
+            DefinitionSnapshotJson = definitionSnapshotJson
         };
 
         await _executions.AddAsync(execution, ct);

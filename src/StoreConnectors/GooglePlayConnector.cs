@@ -177,7 +177,7 @@ public sealed class GooglePlayConnector : IStorePublisherConnector
 
         var now = DateTimeOffset.UtcNow;
         var header = new Dictionary<string, object?> { ["alg"] = "RS256", ["typ"] = "JWT" };
-        var claim = new Dictionary<string, object?>
+        var claims = new Dictionary<string, object?>
         {
             ["iss"] = clientEmail,
             ["scope"] = "https://www.googleapis.com/auth/androidpublisher",
@@ -188,7 +188,7 @@ public sealed class GooglePlayConnector : IStorePublisherConnector
 
         using var rsa = RSA.Create();
         rsa.ImportFromPem(privateKeyPem.AsSpan());
-        var jwt = JwtUtils.CreateRs256Jwt(header, claim, rsa);
+        var jwt = JwtUtils.CreateRs256Jwt(header, claims, rsa);
 
         using var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {
